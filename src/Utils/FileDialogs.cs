@@ -1,0 +1,69 @@
+using System;
+using AppKit;
+using Foundation;
+using ObjCRuntime;
+
+namespace LorbeLia.Utils
+{
+    /// <summary>
+    /// Modal open and save panels limited to the document types the checker can import and export.
+    /// </summary>
+    public class FileDialogs
+    {
+        private static string[] allowedExtensions = { "docx", "xlsx", "pptx", "odt", "pdf", "txt", "html", "htm" };
+        private static string[] allowedExtensionsToSave = { "txt" };
+        public static NSUrl OpenFile()
+        {
+            using (var dlg = new NSOpenPanel())
+            {
+                dlg.ShowsResizeIndicator = true;
+                dlg.ShowsHiddenFiles = false;
+                dlg.CanChooseDirectories = false;
+                dlg.CanChooseFiles = true;
+                dlg.CanCreateDirectories = false;
+                dlg.AllowsMultipleSelection = false;
+                dlg.AllowedFileTypes = allowedExtensions;
+                // RunModal returns 1 for the OK button. Cancel, or an empty selection, gives null,
+                // which callers must handle.
+                if (dlg.RunModal() == 1 && dlg.Urls.Length > 0)
+                {
+                    return dlg.Urls[0];
+                }
+                else
+                {
+                    return null;
+                }
+            }
+        }
+        /// <summary>
+        /// Saving is offered only as plain text, so the panel restricts the chosen name to the txt
+        /// type.
+        /// </summary>
+        public static NSUrl SaveFile()
+        {
+            using (var dlg = new NSSavePanel())
+            {
+                dlg.ShowsResizeIndicator = true;
+                dlg.ShowsHiddenFiles = false;
+                dlg.CanCreateDirectories = true;
+                dlg.AllowedFileTypes = allowedExtensionsToSave;
+
+                // Null is returned when the panel is cancelled.
+                if (dlg.RunModal() == 1)
+                {
+                    return dlg.Url;
+                }
+
+                return null;
+            }
+        }
+        public static void Print(NSString aSource)
+        {
+            var printInfo = new NSPrintOperation();
+            var file = OpenFile();
+            NSError error = new NSError();
+            var doc = new NSDocument(file, "txt", out error);
+            doc.RunModalPrintOperation(printInfo, null, null, IntPtr.Zero);
+        }
+    }
+}
