@@ -36,7 +36,7 @@ namespace LorbeLia.Account
 		public AccountHandler ()
 		{
 			IsLoggined = false;
-			// Starts disabled; Login starts it only for the True, Ok and Expired statuses.
+			// Starts disabled; Login starts it only for the True, InscriptionSimple and TimeExpired statuses.
 			notifyWorker = new Timer (10000) { AutoReset = true, Enabled = false };
 			notifyWorker.Elapsed += OnNotify;
 
@@ -158,8 +158,8 @@ namespace LorbeLia.Account
 						// instead of a connection error.
 						switch (CurrentAccount.Status) {
 						case IdentityStatus.True:
-						case IdentityStatus.Ok:
-						case IdentityStatus.Expired:
+						case IdentityStatus.InscriptionSimple:
+						case IdentityStatus.TimeExpired:
 							notifyWorker.Start ();
 							IsLoggined = true;
 

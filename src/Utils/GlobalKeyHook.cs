@@ -13,6 +13,22 @@ namespace LorbeLia.Utils
         Foundation.NSObject monitor;
         public GlobalKeyHook()
         {
+            monitor = NSEvent.AddGlobalMonitorForEventsMatchingMask(NSEventMask.KeyDown, OnKeyDown);
+        }
+        /// <summary>
+        /// Cmd+C pressed twice in a row in another application asks for the window; any other key
+        /// starts the count again.
+        /// </summary>
+        private void OnKeyDown(NSEvent aEvent)
+        {
+            bool isCopy = aEvent.ModifierFlags.HasFlag(NSEventModifierMask.CommandKeyMask) && aEvent.KeyCode == Globals.CVirtualKeyCode;
+            if (isCopy && isCopiedFirst)
+            {
+                isCopiedFirst = false;
+                RaiseShowRequiredEvent();
+                return;
+            }
+            isCopiedFirst = isCopy;
         }
         private void RaiseShowRequiredEvent()
         {

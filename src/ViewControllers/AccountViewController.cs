@@ -110,9 +110,9 @@ namespace LorbeLia.ViewControllers
 				case IdentityStatus.SessionActive:
 					await notificator.InvokeScriptAsync ("showMessage", resources2 ["rs_SessionActive"], false);
 					break;
-				case IdentityStatus.Locked:
-				case IdentityStatus.False:
-				case IdentityStatus.NonActive:
+				case IdentityStatus.NotExistingId:
+				case IdentityStatus.InvalidPassword:
+				case IdentityStatus.InactivatedAccount:
 					await notificator.InvokeScriptAsync ("showMessage", resources2 ["rs_IdentificationInvalid"], false);
 					break;
 				}
@@ -146,10 +146,10 @@ namespace LorbeLia.ViewControllers
 			}
 
 			var expiredDateText = string.Empty;
-			// Ok and Expired show only the inactive text. Any other status leaves the text empty.
+			// InscriptionSimple and TimeExpired show only the inactive text. Any other status leaves the text empty.
 			switch (info.Status) {
-			case IdentityStatus.Ok:
-			case IdentityStatus.Expired:
+			case IdentityStatus.InscriptionSimple:
+			case IdentityStatus.TimeExpired:
 				expiredDateText = (string)(resources [StringExtensions.ToNSString("rs_NonActive")] as NSString);
 				break;
 			case IdentityStatus.True:

@@ -1,0 +1,24 @@
+using System.IO;
+using System.Linq;
+
+namespace LorbeLia.Entities
+{
+    /// <summary>
+    /// A file chosen for import: its path, its extension in lower case with the dot, and whether it
+    /// exists with a type that the open panel offers.
+    /// </summary>
+    public class FileToLoadInfo
+    {
+        static readonly string[] loadableExtensions = { ".docx", ".xlsx", ".pptx", ".odt", ".pdf", ".txt", ".html", ".htm" };
+
+        public string FilePath { get; private set; }
+        public string Extension { get; private set; }
+        public bool CouldBeLoad => File.Exists(FilePath) && loadableExtensions.Contains(Extension);
+
+        public FileToLoadInfo(string aPath)
+        {
+            FilePath = aPath;
+            Extension = Path.GetExtension(aPath).ToLowerInvariant();
+        }
+    }
+}
