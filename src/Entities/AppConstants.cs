@@ -8,7 +8,7 @@ namespace LorbeLia.Entities
     /// </summary>
     public static class AppConstants
     {
-        public static string AppFolder => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "LorbeLia");
+        public static string AppFolder => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.Create), "LorbeLia");
         public static string SettingsPath => Path.Combine(AppFolder, "settings.json");
         public static string LoginPath => Path.Combine(AppFolder, "login.json");
 

@@ -15,7 +15,7 @@ namespace LorbeLia.Server
 			bool fr = aLang == "fr";
 			var list = new List<Solution>();
 			foreach (Match m in Regex.Matches(aText, @"\b(\w+)\s+\1\b", RegexOptions.IgnoreCase))
-				if (!aWords.Contains(m.Groups[1].Value))
+				if (!aWords.Contains(m.Groups[1].Value) && !aWords.Contains(m.Value))
 					list.Add(new Solution(m.Index, m.Length, fr ? "Mot répété" : "Repeated word", new[] { m.Groups[1].Value }));
 			foreach (Match m in Regex.Matches(aText, @"(?<=\S) {2,}(?=\S)"))
 				list.Add(new Solution(m.Index, m.Length, fr ? "Deux espaces de suite" : "Two spaces in a row", new[] { " " }));

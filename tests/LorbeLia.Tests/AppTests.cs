@@ -1,0 +1,109 @@
+using System;
+using System.IO;
+using System.Linq;
+using Xunit;
+using LorbeLia.Entities;
+
+namespace LorbeLia.Tests
+{
+    /// <summary>
+    /// The jobs of the program as a user runs them: each test acts on the page and reads it back.
+    /// </summary>
+    public class AppTests : IClassFixture<ServerFixture>
+    {
+        const string Shown = "!document.getElementById('view-{0}').hidden";
+
+        static string View(string aName)
+        {
+            return string.Format(Shown, aName);
+        }
+
+        [Fact]
+        public void FirstStartWritesTheConfigAndALaterStartAppliesIt()
+        {
+            using (var app = new RunningApp())
+            {
+                RunningApp.Until(() => File.Exists(AppConstants.SettingsPath));
+                Assert.Equal("fr", app.Js("document.getElementById('language').value"));
+                Assert.Equal("1", app.Js("document.getElementById('set-isShowSolutions').checked"));
+            }
+            var settings = new AppSettings { Language = eLanguage.English, InterfaceLanguage = eLanguage.English, EnglishType = eEnglishType.BritishEnglish };
+            using (var app = new RunningApp(() => settings.Save()))
+            {
+                app.UntilJs("document.documentElement.lang == 'en'");
+                Assert.Equal("en", app.Js("document.getElementById('language').value"));
+                Assert.Equal("0", app.Js("document.getElementById('set-vocabulary').value"));
+            }
+        }
+
+        [Fact]
+        public void VerifyMarksTheServersSolutions()
+        {
+            using (var app = new RunningApp())
+            {
+                Assert.Equal(new[] { "le le", "  ", "!" }, app.Check("Voici le le chat  noir!"));
+                app.Js("document.querySelector('#editor mark').click()");
+                app.UntilJs("!document.getElementById('solutions').hidden");
+                app.Js("document.querySelector('#solutions .suggestion').click()");
+                Assert.Equal("Voici le chat  noir!", app.Js("getText()"));
+            }
+        }
+
+        [Fact]
+        public void ALongTextGetsTheCharLimitMessage()
+        {
+            using (var app = new RunningApp())
+            {
+                app.Js("document.getElementById('editor').textContent = 'Un texte assez long. '.repeat(120)");
+                app.Click("verify");
+                app.UntilJs("!document.getElementById('message-box').hidden");
+                Assert.Equal("1", app.Js("document.getElementById('message-text').textContent == getResources('account').rs_CharsLimitMessage"));
+            }
+        }
+
+        [Fact]
+        public void AServerThatIsNotThereShowsTheConnectionProblem()
+        {
+            string server = Environment.GetEnvironmentVariable("BRIMEVO_SERVER");
+            using (var app = new RunningApp())
+            {
+                Environment.SetEnvironmentVariable("BRIMEVO_SERVER", "http://127.0.0.1:" + ServerTests.FreePort());
+                try
+                {
+                    app.Js("document.getElementById('editor').textContent = 'Bonjour'");
+                    app.Click("verify");
+                    app.UntilJs(View("ConnectionProblem"));
+                }
+                finally
+                {
+                    Environment.SetEnvironmentVariable("BRIMEVO_SERVER", server);
+                }
+            }
+        }
+
+        [Fact]
+        public void ChangingTheLanguageChecksAgainWithItsRules()
+        {
+            using (var app = new RunningApp())
+            {
+                Assert.Equal(new[] { "?" }, app.Check("Vraiment?"));
+                int checks = app.Count("removeSelection()");
+                app.Js("const l = document.getElementById('language'); l.value = 'en'; l.dispatchEvent(new Event('change'))");
+                RunningApp.Until(() => app.Count("removeSelection()") > checks);
+                Assert.Empty(app.Marks());
+            }
+        }
+
+        [Fact]
+        public void AnAddedWordIsNoLongerMarked()
+        {
+            using (var app = new RunningApp())
+            {
+                Assert.Equal(new[] { "très très" }, app.Check("Il est très très grand."));
+                app.Js("document.querySelector('#editor mark').click()");
+                app.Click("add-to-dictionary");
+                RunningApp.Until(() => app.Check("Il est très très grand.").Length == 0);
+            }
+        }
+    }
+}
