@@ -105,5 +105,93 @@ namespace LorbeLia.Tests
                 RunningApp.Until(() => app.Check("Il est très très grand.").Length == 0);
             }
         }
+
+        [Fact]
+        public void SettingsChangedOnThePageAreSavedOnLeaving()
+        {
+            using (var app = new RunningApp())
+            {
+                OpenSettings(app);
+                app.Js("document.getElementById('set-correctionLanguage').value = 'en'; document.getElementById('set-vocabulary').value = '1'");
+                app.Click("nav-Editor");
+                app.UntilJs("document.getElementById('language').value == 'en'");
+                var saved = new AppSettings();
+                saved.Load();
+                Assert.Equal(eLanguage.English, saved.Language);
+                Assert.Equal(eEnglishType.AmericanEnglish, saved.EnglishType);
+                Assert.Equal(new[] { " ?" }, app.Check("Really ?"));
+            }
+        }
+
+        [Fact]
+        public void LoginShowsTheAccountAndLogoutAsksFirst()
+        {
+            using (var app = new RunningApp())
+            {
+                app.Click("nav-AccountInfo");
+                app.UntilJs(View("AccountLogin"));
+                LogIn(app, "wrong");
+                app.UntilJs("!document.getElementById('message-box').hidden");
+                Assert.Equal("1", app.Js("document.getElementById('message-text').textContent == getResources('account').rs_IdentificationInvalid"));
+                app.Click("message-ok");
+
+                LogIn(app, "paid");
+                app.UntilJs(View("AccountData"));
+                Assert.Equal("Paid paid@x.fr", app.Js("document.getElementById('account-login').textContent + ' ' + document.getElementById('account-email').textContent"));
+                Assert.Equal("1", app.Js("document.getElementById('account-text').textContent.startsWith(getResources('account').rs_Active)"));
+                Assert.True(File.Exists(AppConstants.LoginPath));
+
+                app.Click("logout-button");
+                app.UntilJs("!document.getElementById('message-box').hidden");
+                app.Click("message-ok");
+                app.UntilJs(View("AccountLogin"));
+                Assert.False(File.Exists(AppConstants.LoginPath));
+            }
+        }
+
+        /// <summary>
+        /// Opens Settings and waits until the page shows the settings that the program sends.
+        /// </summary>
+        static void OpenSettings(RunningApp aApp)
+        {
+            aApp.Js("document.getElementById('set-correctionLanguage').value = ''");
+            aApp.Click("nav-Settings");
+            aApp.UntilJs("document.getElementById('set-correctionLanguage').value != ''");
+        }
+
+        static void LogIn(RunningApp aApp, string aPassword)
+        {
+            aApp.Js("document.getElementById('login-email').value = 'paid@x.fr'; document.getElementById('login-password').value = '" + aPassword + "'");
+            aApp.Click("login-button");
+        }
+
+        [Fact]
+        public void StatisticsOfTheTextAreShown()
+        {
+            using (var app = new RunningApp())
+            {
+                app.Js("document.getElementById('editor').textContent = 'Le chat dort. Le chat mange?\\nUne phrase.'");
+                app.Click("nav-Statistics");
+                app.UntilJs("document.querySelectorAll('#statistics .stat-section').length > 0");
+                Assert.Equal("[\"8\",\"3\",\"2\"]", app.Js("JSON.stringify([...document.querySelectorAll('#statistics .stat-value1')].slice(0, 3).map(v => v.textContent))"));
+                Assert.Equal("5", app.Js("document.querySelectorAll('#statistics .stat-section').length"));
+                Assert.Equal("3", app.Js("document.querySelectorAll('#statistics .stat-section.bordered.limit-height').length"));
+            }
+        }
+
+        [Fact]
+        public void QuittingWithUnsavedSettingsSavesThem()
+        {
+            using (var app = new RunningApp())
+            {
+                OpenSettings(app);
+                app.Js("document.getElementById('set-isSpellingReform').checked = true");
+                app.Type("quit");
+                RunningApp.Until(() => !app.IsRunning);
+                var saved = new AppSettings();
+                saved.Load();
+                Assert.True(saved.IsSpellingRefrom);
+            }
+        }
     }
 }
