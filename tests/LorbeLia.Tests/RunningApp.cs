@@ -117,6 +117,7 @@ namespace LorbeLia.Tests
             }
             input.CompleteAdding();
             Console.SetOut(oldOut);
+            Directory.Delete(Home, true);
         }
 
         class LineReader : TextReader
