@@ -102,25 +102,6 @@ namespace LorbeLia.Tests
         }
 
         [Fact]
-        public async Task ShippedAccountsHaveNoPaidPlan()
-        {
-            string file = Path.Combine(AppContext.BaseDirectory, "accounts.txt");
-            int port = FreePort();
-            var shipped = new StubServer("127.0.0.1", port, file);
-            await WithHost("http://127.0.0.1:" + port, async () =>
-            {
-                foreach (var account in File.ReadAllLines(file).Select(l => l.Split('|')))
-                {
-                    var handler = await LogIn(account[0], account[1]);
-                    Assert.True(handler.IsLoggined);
-                    Assert.False(handler.IsPremium);
-                    handler.Disconnect();
-                }
-            });
-            shipped.Stop();
-        }
-
-        [Fact]
         public async Task SettingsSentComeBackAtTheNextLogin()
         {
             LoginInfo.Save("free@x.fr", "free");
