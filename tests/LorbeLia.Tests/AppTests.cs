@@ -130,12 +130,12 @@ namespace LorbeLia.Tests
             {
                 app.Click("nav-AccountInfo");
                 app.UntilJs(View("AccountLogin"));
-                LogIn(app, "wrong");
+                LogIn(app, "paid@x.fr", "wrong");
                 app.UntilJs("!document.getElementById('message-box').hidden");
                 Assert.Equal("1", app.Js("document.getElementById('message-text').textContent == getResources('account').rs_IdentificationInvalid"));
                 app.Click("message-ok");
 
-                LogIn(app, "paid");
+                LogIn(app, "paid@x.fr", "paid");
                 app.UntilJs(View("AccountData"));
                 Assert.Equal("Paid paid@x.fr", app.Js("document.getElementById('account-login').textContent + ' ' + document.getElementById('account-email').textContent"));
                 Assert.Equal("1", app.Js("document.getElementById('account-text').textContent.startsWith(getResources('account').rs_Active)"));
@@ -149,6 +149,24 @@ namespace LorbeLia.Tests
             }
         }
 
+        [Fact]
+        public void ATrialAnswerShowsTheNotificationWhosePremiumLinkOpensTheOffer()
+        {
+            using (var app = new RunningApp())
+            {
+                app.Click("nav-AccountInfo");
+                app.UntilJs(View("AccountLogin"));
+                LogIn(app, "trial@x.fr", "trial");
+                app.UntilJs(View("AccountData"));
+                app.Click("nav-Editor");
+                app.Js("document.getElementById('editor').textContent = 'Bonjour'");
+                app.Click("verify");
+                app.UntilJs("!document.getElementById('trial-notification').hidden");
+                app.Click("premium-link");
+                RunningApp.Until(() => app.Output.Contains("Open URL: https://fr.grammar-checker.example/?key=VersionPremium"));
+            }
+        }
+
         /// <summary>
         /// Opens Settings and waits until the page shows the settings that the program sends.
         /// </summary>
@@ -159,9 +177,9 @@ namespace LorbeLia.Tests
             aApp.UntilJs("document.getElementById('set-correctionLanguage').value != ''");
         }
 
-        static void LogIn(RunningApp aApp, string aPassword)
+        static void LogIn(RunningApp aApp, string aEmail, string aPassword)
         {
-            aApp.Js("document.getElementById('login-email').value = 'paid@x.fr'; document.getElementById('login-password').value = '" + aPassword + "'");
+            aApp.Js("document.getElementById('login-email').value = '" + aEmail + "'; document.getElementById('login-password').value = '" + aPassword + "'");
             aApp.Click("login-button");
         }
 
