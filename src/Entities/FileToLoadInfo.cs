@@ -1,5 +1,6 @@
 using System.IO;
 using System.Linq;
+using LorbeLia.Utils;
 
 namespace LorbeLia.Entities
 {
@@ -9,11 +10,9 @@ namespace LorbeLia.Entities
     /// </summary>
     public class FileToLoadInfo
     {
-        static readonly string[] loadableExtensions = { ".docx", ".xlsx", ".pptx", ".odt", ".pdf", ".txt", ".html", ".htm" };
-
         public string FilePath { get; private set; }
         public string Extension { get; private set; }
-        public bool CouldBeLoad => File.Exists(FilePath) && loadableExtensions.Contains(Extension);
+        public bool CouldBeLoad => File.Exists(FilePath) && FileDialogs.allowedExtensions.Contains(Extension.TrimStart('.'));
 
         public FileToLoadInfo(string aPath)
         {

@@ -10,7 +10,7 @@ namespace LorbeLia.Utils
     /// </summary>
     public class FileDialogs
     {
-        private static string[] allowedExtensions = { "docx", "xlsx", "pptx", "odt", "pdf", "txt", "html", "htm" };
+        internal static string[] allowedExtensions = { "docx", "xlsx", "pptx", "odt", "pdf", "txt", "html", "htm" };
         private static string[] allowedExtensionsToSave = { "txt" };
         public static NSUrl OpenFile()
         {

@@ -1,9 +1,7 @@
 using System.IO;
-using System.IO.Compression;
 using System.Linq;
 using System.Text.RegularExpressions;
 using AppKit;
-using Newtonsoft.Json;
 using Xunit;
 
 namespace LorbeLia.Tests
@@ -13,11 +11,6 @@ namespace LorbeLia.Tests
     /// </summary>
     public class ActionTests : IClassFixture<ServerFixture>
     {
-        static void SetText(RunningApp aApp, string aText)
-        {
-            aApp.Js("document.getElementById('editor').textContent = " + JsonConvert.ToString(aText));
-        }
-
         // Prints the pasteboard on the host console until it holds the text.
         static void UntilPasteboard(RunningApp aApp, string aText)
         {
@@ -50,7 +43,7 @@ namespace LorbeLia.Tests
         {
             using (var app = new RunningApp())
             {
-                SetText(app, "Copié depuis l'éditeur");
+                app.SetText("Copié depuis l'éditeur");
                 app.Click("action-Copy");
                 UntilPasteboard(app, "Copié depuis l'éditeur");
                 app.Type("copy Il est très très grand.");
@@ -64,14 +57,8 @@ namespace LorbeLia.Tests
         public void ImportReadsATextFileAndADocxAndRefusesAMissingFile()
         {
             string folder = Directory.CreateTempSubdirectory("lorbelia-import-").FullName;
-            string txt = Path.Combine(folder, "a.txt"), docx = Path.Combine(folder, "b.docx");
+            string txt = Path.Combine(folder, "a.txt"), docx = ServerTests.Docx("Il est très très grand.");
             File.WriteAllText(txt, "Voici le le chat.");
-            using (var zip = ZipFile.Open(docx, ZipArchiveMode.Create))
-            using (var writer = new StreamWriter(zip.CreateEntry("word/document.xml").Open()))
-            {
-                writer.Write("<w:document xmlns:w=\"http://schemas.openxmlformats.org/wordprocessingml/2006/main\"><w:body><w:p>"
-                    + "<w:r><w:t xml:space=\"preserve\">Il est </w:t></w:r><w:r><w:t>très très grand.</w:t></w:r></w:p></w:body></w:document>");
-            }
             using (var app = new RunningApp())
             {
                 Answer(app, "Import", txt);
@@ -79,8 +66,7 @@ namespace LorbeLia.Tests
                 Answer(app, "Import", docx);
                 UntilChecked(app, "Il est très très grand.", "très très");
                 Answer(app, "Import", Path.Combine(folder, "missing.txt"));
-                app.UntilJs("!document.getElementById('message-box').hidden");
-                Assert.Equal("1", app.Js("document.getElementById('message-text').textContent == getResources('general').rs_WrongFileMessage"));
+                app.UntilMessage("general", "rs_WrongFileMessage");
             }
             Directory.Delete(folder, true);
         }
@@ -91,7 +77,7 @@ namespace LorbeLia.Tests
             string file = Path.Combine(Directory.CreateTempSubdirectory("lorbelia-download-").FullName, "text.txt");
             using (var app = new RunningApp())
             {
-                SetText(app, "Texte à garder.");
+                app.SetText("Texte à garder.");
                 Answer(app, "Download", file);
                 RunningApp.Until(() => File.Exists(file) && File.ReadAllText(file) == "Texte à garder.");
             }
@@ -104,7 +90,7 @@ namespace LorbeLia.Tests
             using (var app = new RunningApp())
             {
                 string job = Path.Combine(app.Home, "spool", "job1.txt");
-                SetText(app, "Texte à imprimer.");
+                app.SetText("Texte à imprimer.");
                 app.Click("action-Print");
                 RunningApp.Until(() => File.Exists(job) && File.ReadAllText(job) == "Texte à imprimer.");
             }
@@ -115,7 +101,7 @@ namespace LorbeLia.Tests
         {
             using (var app = new RunningApp())
             {
-                SetText(app, "Bonjour à tous");
+                app.SetText("Bonjour à tous");
                 Key(app, "a");
                 Key(app, "c");
                 UntilPasteboard(app, "Bonjour à tous");
@@ -149,7 +135,7 @@ namespace LorbeLia.Tests
             {
                 foreach (string command in new[] { "hide", "minimize", "close" })
                 {
-                    SetText(app, "Un texte");
+                    app.SetText("Un texte");
                     app.Js("changeView('Statistics')");
                     app.Type(command);
                     app.UntilJs("getText() == '' && !document.getElementById('view-Editor').hidden");

@@ -54,10 +54,9 @@ namespace LorbeLia.Tests
         {
             using (var app = new RunningApp())
             {
-                app.Js("document.getElementById('editor').textContent = 'Un texte assez long. '.repeat(120)");
+                app.SetText(string.Concat(Enumerable.Repeat("Un texte assez long. ", 120)));
                 app.Click("verify");
-                app.UntilJs("!document.getElementById('message-box').hidden");
-                Assert.Equal("1", app.Js("document.getElementById('message-text').textContent == getResources('account').rs_CharsLimitMessage"));
+                app.UntilMessage("account", "rs_CharsLimitMessage");
             }
         }
 
@@ -70,7 +69,7 @@ namespace LorbeLia.Tests
                 Environment.SetEnvironmentVariable("BRIMEVO_SERVER", "http://127.0.0.1:" + ServerTests.FreePort());
                 try
                 {
-                    app.Js("document.getElementById('editor').textContent = 'Bonjour'");
+                    app.SetText("Bonjour");
                     app.Click("verify");
                     app.UntilJs(View("ConnectionProblem"));
                 }
@@ -131,8 +130,7 @@ namespace LorbeLia.Tests
                 app.Click("nav-AccountInfo");
                 app.UntilJs(View("AccountLogin"));
                 LogIn(app, "paid@x.fr", "wrong");
-                app.UntilJs("!document.getElementById('message-box').hidden");
-                Assert.Equal("1", app.Js("document.getElementById('message-text').textContent == getResources('account').rs_IdentificationInvalid"));
+                app.UntilMessage("account", "rs_IdentificationInvalid");
                 app.Click("message-ok");
 
                 LogIn(app, "paid@x.fr", "paid");
@@ -159,7 +157,7 @@ namespace LorbeLia.Tests
                 LogIn(app, "trial@x.fr", "trial");
                 app.UntilJs(View("AccountData"));
                 app.Click("nav-Editor");
-                app.Js("document.getElementById('editor').textContent = 'Bonjour'");
+                app.SetText("Bonjour");
                 app.Click("verify");
                 app.UntilJs("!document.getElementById('trial-notification').hidden");
                 app.Click("premium-link");
@@ -188,7 +186,7 @@ namespace LorbeLia.Tests
         {
             using (var app = new RunningApp())
             {
-                app.Js("document.getElementById('editor').textContent = 'Le chat dort. Le chat mange?\\nUne phrase.'");
+                app.SetText("Le chat dort. Le chat mange?\nUne phrase.");
                 app.Click("nav-Statistics");
                 app.UntilJs("document.querySelectorAll('#statistics .stat-section').length > 0");
                 Assert.Equal("[\"8\",\"3\",\"2\"]", app.Js("JSON.stringify([...document.querySelectorAll('#statistics .stat-value1')].slice(0, 3).map(v => v.textContent))"));

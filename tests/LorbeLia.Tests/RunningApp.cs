@@ -71,10 +71,24 @@ namespace LorbeLia.Tests
         public string[] Check(string aText)
         {
             int checks = Count("removeSelection()");
-            Js("document.getElementById('editor').textContent = " + JsonConvert.ToString(aText));
+            SetText(aText);
             Click("verify");
             Until(() => Count("removeSelection()") > checks);
             return Marks();
+        }
+
+        public void SetText(string aText)
+        {
+            Js("document.getElementById('editor').textContent = " + JsonConvert.ToString(aText));
+        }
+
+        /// <summary>
+        /// Waits for the message box and asserts that it shows the page's resource aKey of aSection.
+        /// </summary>
+        public void UntilMessage(string aSection, string aKey)
+        {
+            UntilJs("!document.getElementById('message-box').hidden");
+            Assert.Equal("1", Js("document.getElementById('message-text').textContent == getResources('" + aSection + "')." + aKey));
         }
 
         public string[] Marks()

@@ -194,7 +194,7 @@ namespace LorbeLia.Tests
             Assert.Equal("14,5,0,0", Values(5, "Value2"));
         }
 
-        static string Docx(params string[] aParagraphs)
+        internal static string Docx(params string[] aParagraphs)
         {
             string path = Path.ChangeExtension(Path.GetTempFileName(), ".docx");
             using (var zip = ZipFile.Open(path, ZipArchiveMode.Create))
