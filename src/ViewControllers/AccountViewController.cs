@@ -62,6 +62,7 @@ namespace LorbeLia.ViewControllers
 					// The OK button is shared with plain message boxes; logout happens only after
 					// AskLogout has set the flag.
 					if (isAskingForLogout) {
+						isAskingForLogout = false;
 						DoLogout ();
 					}
 					break;

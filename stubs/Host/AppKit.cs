@@ -386,6 +386,11 @@ namespace AppKit
             {
                 return 0;
             }
+            // A save panel adds the first allowed type's extension to a name that has none of them.
+            if (!(this is NSOpenPanel) && AllowedFileTypes?.Length > 0 && !AllowedFileTypes.Any(t => line.EndsWith("." + t, StringComparison.OrdinalIgnoreCase)))
+            {
+                line += "." + AllowedFileTypes[0];
+            }
             Url = new NSUrl(line, false);
             return 1;
         }

@@ -131,7 +131,10 @@ namespace LorbeLia.Server
 			{
 				case ".htm":
 					var html = Regex.Replace(Encoding.UTF8.GetString(aData), @"<(script|style)\b.*?</\1\s*>", "", RegexOptions.Singleline | RegexOptions.IgnoreCase);
-					return WebUtility.HtmlDecode(Regex.Replace(html, "<[^>]*>", "")).Trim();
+					// As a page shows it: whitespace runs are one space, block elements and <br> end a line, at most one line is empty.
+					html = Regex.Replace(Regex.Replace(html, @"\s+", " "), @"<(br|/?(p|div|h[1-6]|li|tr|blockquote|pre|ul|ol|table))\b[^>]*>", "\n", RegexOptions.IgnoreCase);
+					var lines = string.Join("\n", WebUtility.HtmlDecode(Regex.Replace(html, "<[^>]*>", "")).Split('\n').Select(l => l.Trim()));
+					return Regex.Replace(lines, @"\n{3,}", "\n\n").Trim();
 				case ".pdf":
 					using (var pdf = PdfDocument.Open(aData))
 						return string.Join("\n", pdf.GetPages().Select(p => string.Join(" ", p.GetWords().Select(w => w.Text))));

@@ -54,17 +54,20 @@ namespace LorbeLia.Tests
         }
 
         [Fact]
-        public void ImportReadsATextFileAndADocxAndRefusesAMissingFile()
+        public void ImportReadsATextFileADocxAndAnHtmAndRefusesAMissingFile()
         {
             string folder = Directory.CreateTempSubdirectory("lorbelia-import-").FullName;
-            string txt = Path.Combine(folder, "a.txt"), docx = ServerTests.Docx("Il est très très grand.");
+            string txt = Path.Combine(folder, "a.txt"), docx = ServerTests.Docx("Il est très très grand."), htm = Path.Combine(folder, "b.htm");
             File.WriteAllText(txt, "Voici le le chat.");
+            File.WriteAllText(htm, "<h1>Titre</h1><p>Un paragraphe.</p>");
             using (var app = new RunningApp())
             {
                 Answer(app, "Import", txt);
                 UntilChecked(app, "Voici le le chat.", "le le");
                 Answer(app, "Import", docx);
                 UntilChecked(app, "Il est très très grand.", "très très");
+                Answer(app, "Import", htm);
+                UntilChecked(app, "Titre\n\nUn paragraphe.");
                 Answer(app, "Import", Path.Combine(folder, "missing.txt"));
                 app.UntilMessage("general", "rs_WrongFileMessage");
             }
@@ -78,7 +81,7 @@ namespace LorbeLia.Tests
             using (var app = new RunningApp())
             {
                 app.SetText("Texte à garder.");
-                Answer(app, "Download", file);
+                Answer(app, "Download", Path.ChangeExtension(file, null));
                 RunningApp.Until(() => File.Exists(file) && File.ReadAllText(file) == "Texte à garder.");
             }
             Directory.Delete(Path.GetDirectoryName(file), true);

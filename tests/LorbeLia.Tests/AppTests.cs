@@ -144,6 +144,19 @@ namespace LorbeLia.Tests
                 app.Click("message-ok");
                 app.UntilJs(View("AccountLogin"));
                 Assert.False(File.Exists(AppConstants.LoginPath));
+
+                // The OK of a later plain message keeps the next sign-in.
+                LogIn(app, "free@x.fr", "free");
+                app.UntilJs(View("AccountData"));
+                app.Click("nav-Editor");
+                app.SetText(string.Concat(Enumerable.Repeat("Un texte assez long. ", 120)));
+                app.Click("verify");
+                app.UntilMessage("account", "rs_CharsLimitMessage");
+                app.Click("message-ok");
+                app.Check("Bonjour");
+                Assert.True(File.Exists(AppConstants.LoginPath));
+                app.Click("nav-AccountInfo");
+                app.UntilJs(View("AccountData"));
             }
         }
 
