@@ -54,9 +54,7 @@ namespace LorbeLia.Tests
         {
             using (var app = new RunningApp())
             {
-                app.SetText(string.Concat(Enumerable.Repeat("Un texte assez long. ", 120)));
-                app.Click("verify");
-                app.UntilMessage("account", "rs_CharsLimitMessage");
+                CheckALongText(app);
             }
         }
 
@@ -149,9 +147,7 @@ namespace LorbeLia.Tests
                 LogIn(app, "free@x.fr", "free");
                 app.UntilJs(View("AccountData"));
                 app.Click("nav-Editor");
-                app.SetText(string.Concat(Enumerable.Repeat("Un texte assez long. ", 120)));
-                app.Click("verify");
-                app.UntilMessage("account", "rs_CharsLimitMessage");
+                CheckALongText(app);
                 app.Click("message-ok");
                 app.Check("Bonjour");
                 Assert.True(File.Exists(AppConstants.LoginPath));
@@ -186,6 +182,14 @@ namespace LorbeLia.Tests
             aApp.Js("document.getElementById('set-correctionLanguage').value = ''");
             aApp.Click("nav-Settings");
             aApp.UntilJs("document.getElementById('set-correctionLanguage').value != ''");
+        }
+
+        // Checks a text over the free limit and waits for the char-limit message.
+        static void CheckALongText(RunningApp aApp)
+        {
+            aApp.SetText(string.Concat(Enumerable.Repeat("Un texte assez long. ", 120)));
+            aApp.Click("verify");
+            aApp.UntilMessage("account", "rs_CharsLimitMessage");
         }
 
         static void LogIn(RunningApp aApp, string aEmail, string aPassword)
