@@ -759,12 +759,12 @@ namespace LorbeLia {
             // Only links whose host contains the lowercase product name are acted on. Links with
             // VersionPremium in the query go through ProlongPremium so the URL matches the
             // interface language. All other links are dropped.
-            if (aRequest.Url.Host.Contains("Brimevo".ToLower())
-              && aRequest.Url.Query.Contains("VersionPremium"))
+            if (aRequest.Url.Host?.Contains("Brimevo".ToLower()) == true
+              && aRequest.Url.Query?.Contains("VersionPremium") == true)
             {
                 ProlongPremiumRequestEvent?.Invoke(this, EventArgs.Empty);
             }
-            else if (aRequest.Url.Host.Contains("Brimevo".ToLower()))
+            else if (aRequest.Url.Host?.Contains("Brimevo".ToLower()) == true)
             {
                 NSWorkspace.SharedWorkspace.OpenUrl(aRequest.Url);
             }

@@ -40,15 +40,14 @@ namespace LorbeLia.Account
 			notifyWorker = new Timer (10000) { AutoReset = true, Enabled = false };
 			notifyWorker.Elapsed += OnNotify;
 
+			// Defaults are set before any sign-in, so that UpdateAccountSettings also sends after a
+			// first login with no saved credentials.
+			currentAccountSettings = "RefOrth:0|ShowUPSol:1|UsBr:-1|RepMin:3|GapRep:3|AllWords:0|FamilyWords:0|MinPhLg:30|MinPhCt:5|Ttr:250|Tts:150".Split('|').Select(item => item.Split(':')).ToDictionary(s => s[0], s => s[1]);
+
 			LoginInfo info = LoginInfo.Load ();
 			if (info == null) {
 				return;
 			}
-
-			// Defaults are set only when saved credentials exist. Without them the dictionary
-			// stays null, and UpdateAccountSettings does nothing until a restart with a saved
-			// login.
-			currentAccountSettings = "RefOrth:0|ShowUPSol:1|UsBr:-1|RepMin:3|GapRep:3|AllWords:0|FamilyWords:0|MinPhLg:30|MinPhCt:5|Ttr:250|Tts:150".Split('|').Select(item => item.Split(':')).ToDictionary(s => s[0], s => s[1]);
 
 			// async void, so the constructor returns before the login finishes and IsLoggined
 			// reads false until then.
@@ -61,7 +60,9 @@ namespace LorbeLia.Account
 		/// </summary>
 		async void OnNotify(object sender, ElapsedEventArgs e)
 		{
-			if (CurrentAccount == null) {
+			// Read once, as Disconnect may clear it on another thread while this runs.
+			var account = CurrentAccount;
+			if (account == null) {
 				notifyWorker.Stop ();
 				if (Globals.DoFullLog) {
 					Logger.Log ("Account handler stopped notify.  Current acount is null");
@@ -71,7 +72,7 @@ namespace LorbeLia.Account
 
 			var postData = HttpUtility.ParseQueryString (string.Empty); 
 			postData.Add ("FunctionName", "SignalSessionActive");
-			postData.Add ("Id", CurrentAccount.Email);
+			postData.Add ("Id", account.Email);
 			postData.Add ("plugin", "macOS");
 			// The query collection URL-encodes the values when converted to a string, so the body
 			// is pure ASCII.
@@ -204,9 +205,10 @@ namespace LorbeLia.Account
 
 			} catch (Exception ex) {
 				Logger.Log ("Account handler,  Login exception: \r\n" + ex.Message);
-				// Clears the account and raises ConnectionErrorEvent; the return value is whatever
-				// IsLoggined held when the exception hit.
+				// Clears the account and the sign-in and raises ConnectionErrorEvent, so it returns
+				// false.
 				CurrentAccount = null;
+				IsLoggined = false;
 				request.Abort ();
 				RaiseConnectionErrorEvent ();
 				return IsLoggined;

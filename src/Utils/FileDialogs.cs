@@ -1,7 +1,9 @@
 using System;
+using System.IO;
 using AppKit;
 using Foundation;
 using ObjCRuntime;
+using LorbeLia.Entities;
 
 namespace LorbeLia.Utils
 {
@@ -60,9 +62,15 @@ namespace LorbeLia.Utils
         public static void Print(NSString aSource)
         {
             var printInfo = new NSPrintOperation();
-            var file = OpenFile();
+            // The text to print is written to the print file, and that file is printed.
+            var file = new NSUrl(AppConstants.GetTempFileForPrint(), false);
+            File.WriteAllText(file.Path, aSource);
             NSError error = new NSError();
             var doc = new NSDocument(file, "txt", out error);
+            if (error != null)
+            {
+                return;
+            }
             doc.RunModalPrintOperation(printInfo, null, null, IntPtr.Zero);
         }
     }

@@ -35,7 +35,8 @@ namespace LorbeLia.ViewControllers
 			var lResources = await notificator.InvokeScriptAsync("getResources", "statistic") as NSDictionary;
 			if (lResources == null)
 			{
-				throw new Exception("Can't find localization resources");
+				await notificator.InvokeScriptAsync("hidePleaseWait");
+				return;
 			}
 			// Section JSON is produced before the page is updated so that a single call carries
 			// all sections.
@@ -192,13 +193,12 @@ namespace LorbeLia.ViewControllers
 		{
 			var lResult = "";
 
-			// Strict comparisons mean exactly 3600 gives " 60min" and exactly 60 gives " 60s".
-			if (aSeconds > 3600)
+			if (aSeconds >= 3600)
 			{
 				lResult += string.Format("{0}h", aSeconds / 3600);
 				aSeconds = aSeconds % 3600;
 			}
-			if (aSeconds > 60)
+			if (aSeconds >= 60)
 			{
 				lResult += string.Format(" {0}min", aSeconds / 60);
 				aSeconds = aSeconds % 60;

@@ -128,8 +128,9 @@ namespace Foundation
         public NSUrl(string aPath, bool aIsDir) { uri = new Uri(System.IO.Path.GetFullPath(aPath)); }
 
         public string Path => uri.IsAbsoluteUri ? Uri.UnescapeDataString(uri.AbsolutePath) : uri.OriginalString;
-        public string Host => uri.IsAbsoluteUri ? uri.Host : string.Empty;
-        public string Query => uri.IsAbsoluteUri ? uri.Query.TrimStart('?') : string.Empty;
+        // As on macOS, null when the URL has no host or no query.
+        public string Host => uri.IsAbsoluteUri && uri.Host != string.Empty ? uri.Host : null;
+        public string Query => uri.IsAbsoluteUri && uri.Query != string.Empty ? uri.Query.TrimStart('?') : null;
         public string AbsoluteString => uri.IsAbsoluteUri ? uri.AbsoluteUri : uri.OriginalString;
         public override string ToString() => AbsoluteString;
     }

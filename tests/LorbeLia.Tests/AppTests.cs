@@ -171,6 +171,10 @@ namespace LorbeLia.Tests
                 app.UntilJs("!document.getElementById('trial-notification').hidden");
                 app.Click("premium-link");
                 RunningApp.Until(() => app.Output.Contains("Open URL: https://fr.grammar-checker.example/?key=VersionPremium"));
+                // A link of the product's site with no query string opens as it is.
+                app.Js("document.getElementById('editor').innerHTML = '<a id=\"site\" href=\"https://www.brimevo.example/\">site</a>'");
+                app.Click("site");
+                RunningApp.Until(() => app.Output.Contains("Open URL: https://www.brimevo.example/"));
             }
         }
 

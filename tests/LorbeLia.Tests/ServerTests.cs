@@ -116,6 +116,13 @@ namespace LorbeLia.Tests
             Assert.True(args.IsSpellingReform);
             Assert.False(args.IsUnknownProperNouns);
             handler.Disconnect();
+            // A first sign-in, with nothing saved, sends its settings too.
+            handler = await LogIn("paid@x.fr", "paid");
+            await handler.UpdateAccountSettings(eEnglishType.BritishEnglish, false, true);
+            handler.NewAccountSettingsEvent += (s, e) => args = e;
+            Assert.True(await handler.Login("paid@x.fr", "paid"));
+            Assert.Equal((eEnglishType.BritishEnglish, true), (args.EnglishType, args.IsUnknownProperNouns));
+            handler.Disconnect();
         }
 
         [Fact]
